@@ -246,7 +246,36 @@ namespace Com.Torbevex.Styx {
 		}
 
 		internal static Seltalia.Util.LogSystem.LogLevel LogLevel {
-			get { return Seltalia.Util.LogSystem.LogLevel.Debug; }
+			get {
+				if(logLevel != null) {
+					return logLevel.Value;
+				}
+				var v = new IniFile(LauncherConfigFile)["styx user", "log"];
+				v = v == null ? string.Empty : v.Trim().ToUpperInvariant();
+				// A missing or empty value turns logging off, and any unrecognised text gives Warn.
+				switch(v) {
+				case "ERROR":
+					logLevel = Seltalia.Util.LogSystem.LogLevel.Error;
+					break;
+				case "INFO":
+					logLevel = Seltalia.Util.LogSystem.LogLevel.Info;
+					break;
+				case "":
+				case "NO":
+				case "0":
+				case "FALSE":
+					logLevel = Seltalia.Util.LogSystem.LogLevel.None;
+					break;
+				case "DEBUG":
+				case "TRACE":
+					logLevel = Seltalia.Util.LogSystem.LogLevel.Debug;
+					break;
+				default:
+					logLevel = Seltalia.Util.LogSystem.LogLevel.Warn;
+					break;
+				}
+				return logLevel.Value;
+			}
 		}
 
 		public static string LauncherAppFolder {

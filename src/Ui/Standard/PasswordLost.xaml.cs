@@ -4,8 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using System.Xml;
 
-using Seltalia.Forms;
-using Seltalia.Util.Misc;
 using Seltalia.Util.LogSystem;
 
 namespace Com.Torbevex.Styx.Ui.Standard

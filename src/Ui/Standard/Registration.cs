@@ -87,6 +87,7 @@ namespace Com.Torbevex.Styx.Ui.Standard
 			if (validEmail && validPassword && validPassword2 && passwordsMatch) {
 				Api.Parameters p = new Api.Parameters() {
 					{ "action", "registerUser" },
+					{ "ruNewsletter", newsletter.IsChecked == true ? "1" : "0" },
 					{ "ruEmail", emailCache },
 					{ "ruPassword", Styx.Hash( passwordCache ) }
 				};

@@ -14,20 +14,37 @@ namespace Com.Torbevex.Styx.Ui.Standard
         private string url;
         private Thread thread;
         private int expectedSize;
+        private string title;
+        private StyxControl continueControl;
 
-        internal UpdateApp(String url, string sizeString)
+        internal UpdateApp(String url, string sizeString) : this(url, sizeString, Config.AppName, null)
+        {
+        }
+
+        /// <summary>
+        /// title names what is updated; continueControl, where given, is where a skip or a failed
+        /// download goes on.
+        /// </summary>
+        internal UpdateApp(String url, string sizeString, string title, StyxControl continueControl)
         {
             this.url = url;
+            this.title = title;
+            this.continueControl = continueControl;
             Int32.TryParse(sizeString, out this.expectedSize);
 
             InitializeComponent();
 
             // Set warning message
             string message = Texts.Get("LAUNCHER_APP_UPDATE_MESSAGE_QUERY_DOWNLOAD");
-            this.textBlock.Text = string.Format(message, Config.AppName, this.expectedSize == 0 ? "" : Util.PrettyBytes(this.expectedSize));
+            this.textBlock.Text = string.Format(message, this.title, this.expectedSize == 0 ? "" : Util.PrettyBytes(this.expectedSize));
         }
 
         private void InstallClick(object sender, System.Windows.RoutedEventArgs e)
+        {
+            Install();
+        }
+
+        protected void Install()
         {
             this.installButton.IsEnabled = false;
             this.thread = new Thread(Download);
@@ -43,7 +60,11 @@ namespace Com.Torbevex.Styx.Ui.Standard
                 this.thread = null;
             }
 
-            if (Styx.RequiresDlcDownload)
+            if (this.continueControl != null)
+            {
+                AppSimple.Window.ShowGui(this.continueControl);
+            }
+            else if (Styx.RequiresDlcDownload)
             {
                 AppSimple.Window.ShowGui(new DlcPage());
             }
@@ -79,7 +100,8 @@ namespace Com.Torbevex.Styx.Ui.Standard
                     using (var localFile = new FileStream(targetPathReal + ".partial",
                         FileMode.Append, FileAccess.Write, FileShare.None))
                     {
-                        if (this.expectedSize > localFile.Position)
+                        // An unknown size (0), as the launcher's own update has, downloads in any case.
+                        if (this.expectedSize == 0 || this.expectedSize > localFile.Position)
                         {
                             byte[] buffer = new byte[12040]; // 12kb buffer
 
@@ -218,7 +240,7 @@ namespace Com.Torbevex.Styx.Ui.Standard
                 this.Dispatcher.Invoke(DispatcherPriority.Normal, (Action)(() =>
                 {
                     AppSimple.Window.ShowGui(new Message("LAUNCHER_APP_UPDATE_ERROR_PROBLEMS_MESSAGE",
-                        Message.MessageType.Error, StartGame.Instance));
+                        Message.MessageType.Error, this.continueControl ?? StartGame.Instance));
                 }));
 
                 return;
@@ -309,7 +331,7 @@ namespace Com.Torbevex.Styx.Ui.Standard
 
             var value = (double)done / (double)size;
             var message = Texts.Get("LAUNCHER_APP_UPDATE_LABEL_DOWNLOADING");
-            this.textBlock.Text = string.Format(message, Config.AppName, (100d * value).ToString("0.0"), Util.PrettyBytes(size) + traffic);
+            this.textBlock.Text = string.Format(message, this.title, (100d * value).ToString("0.0"), Util.PrettyBytes(size) + traffic);
             this.progressBar.Value = value * 100d;
         }
     }
