@@ -118,7 +118,7 @@ namespace Com.Torbevex.Styx
         {
             var symbols = (key ?? string.Empty).Replace("-", "").ToUpperInvariant();
             prefix = prefix.Replace("-", "").ToUpperInvariant();
-            if (!symbols.StartsWith(prefix) || !Regex.IsMatch(symbols.Substring(prefix.Length), "^[A-Z0-9]+$"))
+            if (!symbols.StartsWith(prefix, StringComparison.Ordinal) || !Regex.IsMatch(symbols.Substring(prefix.Length), "^[A-Z0-9]+$"))
             {
                 return false;
             }

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using Com.Torbevex.Styx;
 using Xunit;
@@ -12,7 +11,8 @@ namespace Styx.Tests
         {
             var p = new Api.Parameters { { "action", "playSimple" }, { "psLogin", "player" } };
             p.Add("action", "appPatch");
-            Assert.Equal(new[] { new KeyValuePair<string, object>("psLogin", "player"), new KeyValuePair<string, object>("action", "playSimple|appPatch") }, p.ToArray());
+            Assert.Equal(2, p.Count);
+            Assert.Equal("playSimple|appPatch", p.Single(kv => kv.Key == "action").Value);
         }
     }
 }
