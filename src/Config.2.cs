@@ -167,9 +167,8 @@ namespace Com.Torbevex.Styx {
 					return dlcFolder;
 				}
 				var rawDlcFolder = xml["UserConfig"]["Dlc"].Attributes["Folder"].Value.Trim();
-				// An empty Folder attribute returns null without caching, so the element is read
-				// again on every call.
-				if(rawDlcFolder.Length == 0) { return dlcFolder; }
+				// An empty Folder attribute is cached as an empty string too.
+				if(rawDlcFolder.Length == 0) { dlcFolder = ""; return dlcFolder; }
 				dlcFolder = TranslateSymbolicPath(rawDlcFolder);
 				if(dlcFolder == null) { throw new InvalidDataException("Invalid DlcFolder"); }
 				return dlcFolder;
@@ -185,9 +184,9 @@ namespace Com.Torbevex.Styx {
 				var id = Environment.MachineName + Environment.OSVersion.ToString();
 				try {
 					string query = "SELECT ProcessorId FROM Win32_Processor";
-					ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
-					ManagementObjectCollection moc = searcher.Get();
-					foreach(ManagementObject mo in moc) {
+					using(ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
+					using(ManagementObjectCollection moc = searcher.Get())
+					foreach(ManagementObject mo in moc) using(mo) {
 						// Only the first processor is used. A null ProcessorId sets the id to
 						// null, which leaves the cache empty, so the query repeats on the next
 						// call.
@@ -429,7 +428,7 @@ namespace Com.Torbevex.Styx {
 						Stream xmlStream = Assembly
 							.LoadFile(AppDataAddonAssemblyFilepath)
 							.GetManifestResourceStream("AppData.launcher.xml");
-						addonDoc.Load(xmlStream);
+						using(xmlStream) { addonDoc.Load(xmlStream); }
 						if(AppCode != addonDoc["launcher"]["AppCode"].InnerText){
 							Logging.Error("ADDON_MISMATCH: " + AppCode + " vs. " + addonDoc["launcher"]["AppCode"].InnerText);
 							Api.AsynchApiLog("ADDON_MISMATCH", AppCode + " vs. " + addonDoc["launcher"]["AppCode"].InnerText);
@@ -701,11 +700,12 @@ namespace Com.Torbevex.Styx {
 
 			static void ReadAttribute(XmlElement node, string attributeName, ref double setting){
 				// GetAttribute returns an empty string for a missing attribute, which TryParse
-				// rejects, so the default stays. Parsing uses the current culture.
+				// rejects, so the default stays. The value is read with a decimal point, whatever the
+				// machine's culture.
 				var s = node.GetAttribute(attributeName);
 				if(s == null) { return; }
 				double temp;
-				if(Double.TryParse(s, out temp)) {
+				if(Double.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out temp)) {
 					setting = temp;
 				}
 			}
@@ -923,7 +923,7 @@ namespace Com.Torbevex.Styx {
 		}
 
 		public static string ApiBaseUrl {
-			get { return "http://launcher01.publisher.example/api_" + ApiVersion; }
+			get { return "https://launcher01.publisher.example/api_" + ApiVersion; }
 		}
 
 		public static string AssemblyVersion {

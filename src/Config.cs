@@ -136,6 +136,7 @@ namespace Com.Torbevex.Styx
 				string s = xml["UserConfig"]["Dlc"].Attributes["Folder"].Value.Trim();
 				if (s.Length == 0)
 				{
+					dlcFolder = "";
 					return dlcFolder;
 				}
 				dlcFolder = TranslateSymbolicPath(s);
@@ -165,9 +166,10 @@ namespace Com.Torbevex.Styx
 				try
 				{
 					string i = "SELECT ProcessorId FROM Win32_Processor";
-					ManagementObjectSearcher s = new ManagementObjectSearcher(i);
-					ManagementObjectCollection col = s.Get();
+					using (ManagementObjectSearcher s = new ManagementObjectSearcher(i))
+					using (ManagementObjectCollection col = s.Get())
 					foreach (ManagementObject o in col)
+					using (o)
 					{
 						id = (string)o["ProcessorId"];
 						break;
@@ -857,7 +859,7 @@ namespace Com.Torbevex.Styx
 		public static string ApiBaseUrl
 		{
 			// The address depends on the assembly file version through ApiVersion.
-			get { return "http://launcher01.example/api_" + ApiVersion; }
+			get { return "https://launcher01.example/api_" + ApiVersion; }
 		}
 
 		private static string assemblyVersion;
@@ -944,7 +946,7 @@ namespace Com.Torbevex.Styx
 				}
 				double tmp;
 				// Text that does not parse as a double leaves the field at its default.
-				if (double.TryParse(v, out tmp))
+				if (double.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out tmp))
 				{
 					setting = tmp;
 				}

@@ -9,6 +9,7 @@ using Com.Torbevex.Styx.Ui;
 using Com.Torbevex.Styx.Ui.Standard;
 using Seltalia.Util.LogSystem;
 using System.Security.Cryptography.X509Certificates;
+using System.Runtime.InteropServices;
 using System.Windows.Controls;
 
 namespace Com.Torbevex.Styx {
@@ -417,13 +418,21 @@ namespace Com.Torbevex.Styx {
         private static void EndApiRequest(IAsyncResult ar) {
             var container = (ApiRequestContainer)ar.AsyncState;
             if (container.Callback == null) {
+                try {
+                    container.RequestWrapper.HttpWebRequest.EndGetResponse(ar).Close();
+                } catch (System.Net.WebException) { }
                 return;
             }
 
-            System.Xml.XmlDocument doc;
-            bool valid;
-            using (var httpResp = (System.Net.HttpWebResponse)container.RequestWrapper.HttpWebRequest.EndGetResponse(ar)) {
-                doc = Xml(httpResp, container.RequestWrapper.Token, out valid);
+            // A failed request reaches the callback like a reply with an error status.
+            System.Xml.XmlDocument doc = null;
+            bool valid = true;
+            try {
+                using (var httpResp = (System.Net.HttpWebResponse)container.RequestWrapper.HttpWebRequest.EndGetResponse(ar)) {
+                    doc = Xml(httpResp, container.RequestWrapper.Token, out valid);
+                }
+            } catch (System.Net.WebException ex) {
+                Logging.Error(ex, "API request failed");
             }
 
             container.Callback(doc, valid);
@@ -459,6 +468,9 @@ namespace Com.Torbevex.Styx {
                 if (!cert2.Subject.Contains("CN=Seltalia Studios GmbH") && !cert2.Subject.Contains("CN=Quatetro Media")) {
                     return false;
                 }
+                if (!HasTrustedSignature(path)) {
+                    return false;
+                }
             } catch (System.Security.Cryptography.CryptographicException cex) {
                 Logging.Error(cex, path);
                 Api.AsynchApiLog("CRYPTOCHECK_FAILED_1", cex.ToString(), path);
@@ -469,6 +481,60 @@ namespace Com.Torbevex.Styx {
                 return false;
             }
             return true;
+        }
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WinTrustFileInfo {
+            public int cbStruct;
+            public string pcwszFilePath;
+            public IntPtr hFile;
+            public IntPtr pgKnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WinTrustData {
+            public int cbStruct;
+            public IntPtr pPolicyCallbackData;
+            public IntPtr pSIPClientData;
+            public int dwUIChoice;
+            public int fdwRevocationChecks;
+            public int dwUnionChoice;
+            public IntPtr pFile;
+            public int dwStateAction;
+            public IntPtr hWVTStateData;
+            public IntPtr pwszURLReference;
+            public int dwProvFlags;
+            public int dwUIContext;
+            public IntPtr pSignatureSettings;
+        }
+
+        [DllImport("wintrust.dll")]
+        private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, ref WinTrustData pWVTData);
+
+        private static readonly Guid WINTRUST_ACTION_GENERIC_VERIFY_V2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+
+        /// <summary>
+        /// Checks the file's Authenticode signature: that it matches the file and that its chain
+        /// leads to a trusted root. Revocation is not checked, so an offline start still passes.
+        /// </summary>
+        private static bool HasTrustedSignature(string path) {
+            var fileInfo = new WinTrustFileInfo { cbStruct = Marshal.SizeOf(typeof(WinTrustFileInfo)), pcwszFilePath = path };
+            IntPtr pFile = Marshal.AllocHGlobal(fileInfo.cbStruct);
+            Marshal.StructureToPtr(fileInfo, pFile, false);
+            try {
+                var data = new WinTrustData {
+                    cbStruct = Marshal.SizeOf(typeof(WinTrustData)),
+                    dwUIChoice = 2, // WTD_UI_NONE
+                    fdwRevocationChecks = 0, // WTD_REVOKE_NONE
+                    dwUnionChoice = 1, // WTD_CHOICE_FILE
+                    pFile = pFile,
+                    dwProvFlags = 0x10 // WTD_REVOCATION_CHECK_NONE
+                };
+                return WinVerifyTrust(IntPtr.Zero, WINTRUST_ACTION_GENERIC_VERIFY_V2, ref data) == 0;
+            } finally {
+                Marshal.DestroyStructure(pFile, typeof(WinTrustFileInfo));
+                Marshal.FreeHGlobal(pFile);
+            }
         }
 
         internal static bool IsSignedAssembly(System.Reflection.Assembly assembly) {
@@ -622,6 +688,7 @@ namespace Com.Torbevex.Styx {
                 InvokeControllerAvailableChanged(controller, EventArgs.Empty);
                 Logging.Debug("app.Run");
                 AppSimple.app.Run(AppSimple.window);
+                controller.Dispose();
                 Logging.Debug("MainSta return");
                 return (int)AppSimple.window.Result;
             }

@@ -87,9 +87,10 @@ namespace Com.Torbevex.Styx
                         // Each class gets a header line like " = Win32_Processor = ", followed by
                         // one "Name = value" line per property and a blank line per instance.
                         Settings.Append(" = ").Append(stat.Key).Append(" = ").Append('\n');
-                        ManagementClass mc = new ManagementClass(stat.Key);
-                        ManagementObjectCollection moc = mc.GetInstances();
+                        using (ManagementClass mc = new ManagementClass(stat.Key))
+                        using (ManagementObjectCollection moc = mc.GetInstances())
                         foreach (ManagementObject mo in moc)
+                        using (mo)
                         {
                             foreach (PropertyData d in mo.Properties)
                             {
@@ -136,18 +137,17 @@ namespace Com.Torbevex.Styx
                         try
                         {
                             Settings.Append(" = ").Append(stat.Key).Append(" = ").Append('\n');
-                            ManagementClass mc = new ManagementClass(stat.Key);
-                            ManagementObjectCollection moc = mc.GetInstances();
+                            using (ManagementClass mc = new ManagementClass(stat.Key))
+                            using (ManagementObjectCollection moc = mc.GetInstances())
                             foreach (ManagementObject mo in moc)
+                            using (mo)
                             {
                                 bool answer;
                                 if (stat.Key == "Win32_NetworkAdapter")
                                 {
                                     // Only adapters whose PhysicalAdapter parses as true are
-                                    // listed; a missing or unparsable value skips the adapter, and
-                                    // a null property value throws, which drops the rest of the
-                                    // network section to the catch below.
-                                    if (!((Boolean.TryParse(mo.Properties["PhysicalAdapter"].Value.ToString(), out answer)) && (answer != false)))
+                                    // listed; a missing, null or unparsable value skips the adapter.
+                                    if (!((Boolean.TryParse(Convert.ToString(mo.Properties["PhysicalAdapter"].Value), out answer)) && (answer != false)))
                                         continue;
                                 }
                                 foreach (string prop in stat.Value)
@@ -183,9 +183,9 @@ namespace Com.Torbevex.Styx
                 {
                     StringBuilder clrStuff = new StringBuilder();
                     // Each subkey name under NDP is listed one per line, with no newline before
-                    // the first; any missing key in the chain throws and only the CLR section is
-                    // dropped, while the WMI text is kept.
-                    RegistryKey framework = Registry.LocalMachine.OpenSubKey("SOFTWARE").OpenSubKey("Microsoft").OpenSubKey("NET Framework Setup").OpenSubKey("NDP");
+                    // the first; a missing key throws and only the CLR section is dropped, while the
+                    // WMI text is kept.
+                    using (RegistryKey framework = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP"))
                     foreach (string s in framework.GetSubKeyNames())
                     {
                         if (clrStuff.Length > 0)

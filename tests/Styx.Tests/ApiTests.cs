@@ -13,6 +13,7 @@ namespace Styx.Tests
             p.Add("action", "appPatch");
             Assert.Equal(2, p.Count);
             Assert.Equal("playSimple|appPatch", p.Single(kv => kv.Key == "action").Value);
+            Assert.StartsWith("https://", Config.ApiBaseUrl);
         }
     }
 }

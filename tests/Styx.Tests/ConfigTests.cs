@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using Com.Torbevex.Styx;
@@ -30,6 +31,23 @@ namespace Styx.Tests
             Assert.Equal("PRE", Launcher.Get(config, "FamKeyPrefix"));
             Assert.Equal(false, Launcher.Get(config, "Keyless"));
             Assert.Equal(true, Launcher.Get(config, "StrictAppBinding"));
+        }
+
+        [Fact]
+        public void LayoutValuesTakeADecimalPointInAnyCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var config = Launcher.FreshConfig("<launcher><AppCode>OTH</AppCode><Layout WindowStateButtonMarginTop='2.5' /></launcher>");
+                var layout = Launcher.Get(config, "Layout");
+                Assert.Equal(2.5, layout.GetType().GetField("WindowStateButtonMarginTop").GetValue(layout));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

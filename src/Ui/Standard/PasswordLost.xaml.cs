@@ -64,8 +64,9 @@ namespace Com.Torbevex.Styx.Ui.Standard
 			p.Add("action", "passwordLost");
 			p.Add("paEmail", email.Text.Trim());
 			
+			bool[] requestCanceled = canceled;
 			Api.AsynchApiRequest(p, delegate(XmlDocument doc, bool valid){
-				PasswordLostCallback(canceled, doc, valid);
+				PasswordLostCallback(requestCanceled, doc, valid);
 			});            
 		}
 

@@ -85,6 +85,7 @@ namespace Com.Torbevex.Styx.Ui.Standard
 			feedbackPassword2.ClearValue(TextBlock.TextProperty);
 			
 			if (validEmail && validPassword && validPassword2 && passwordsMatch) {
+				buttonContinue.IsEnabled = false;
 				Api.Parameters p = new Api.Parameters() {
 					{ "action", "registerUser" },
 					{ "ruNewsletter", newsletter.IsChecked == true ? "1" : "0" },

@@ -80,13 +80,15 @@ namespace Com.Torbevex.Styx.Ui.Standard
             // Try to register
             if (emailOk && passwordOk && passwordRepeatOk && passwordRepeatSame)
             {
+                this.buttonContinue.IsEnabled = false;
+                bool[] requestCanceled = this.canceled;
                 Api.AsynchApiRequest(new Api.Parameters
                 {
                     {"action", "registerUser"},
                     {"ruNewsletter", this.newsletter.IsChecked.Value ? "1" : "0"},
                     {"ruEmail", this.emailCache},
                     {"ruPassword", Styx.Hash(this.passwordCache)}
-                }, (doc, valid) => RegisterCallback(this.canceled, doc, valid));
+                }, (doc, valid) => RegisterCallback(requestCanceled, doc, valid));
             } 
             else
             {

@@ -98,8 +98,10 @@ namespace Com.Torbevex.Styx.Ui.Standard
 
                     Directory.CreateDirectory(Config.PatchFolder);
                     using (var localFile = new FileStream(targetPathReal + ".partial",
-                        FileMode.Append, FileAccess.Write, FileShare.None))
+                        FileMode.OpenOrCreate, FileAccess.Write, FileShare.None))
                     {
+                        // Opened at its end rather than in append mode, so a server without ranges can truncate it.
+                        localFile.Seek(0, SeekOrigin.End);
                         // An unknown size (0), as the launcher's own update has, downloads in any case.
                         if (this.expectedSize == 0 || this.expectedSize > localFile.Position)
                         {
@@ -141,6 +143,9 @@ namespace Com.Torbevex.Styx.Ui.Standard
                                         bytesRead = response.Read(buffer, 0,
                                             Math.Min(buffer.Length,
                                                 (int)(resp.ContentLength + (partialDownloadLength - localFile.Position))));
+                                        // The server closed the connection before the announced length.
+                                        if (bytesRead == 0)
+                                            throw new IOException("Connection closed before the end of the download");
                                     }
                                     catch (WebException webException)
                                     {
@@ -183,9 +188,6 @@ namespace Com.Torbevex.Styx.Ui.Standard
                                         break;
                                     }
 
-                                    if (bytesRead < 0)
-                                        break;
-
                                     localFile.Write(buffer, 0, bytesRead);
                                     
                                     long curpos = localFile.Position;
@@ -217,6 +219,7 @@ namespace Com.Torbevex.Styx.Ui.Standard
                     {
                         Seltalia.Util.LogSystem.Logging.Warn(e3, "Fatal Exception when moving partial update");
                         Api.AsynchApiLog("LAUNCHER_UPDATE_DOWNLOAD_FAILED_PAR", "Exception " + e3, "Errorcounter " + failCounter);
+                        throw;
                     }
                 }
                 finally
