@@ -202,9 +202,9 @@ namespace Com.Torbevex.Styx {
             }
 
             public void Add(string key, object value) {
-                if (key == ("action")) {
+                if (key == "action") {
                     foreach (KeyValuePair<string, object> kvp in kvps) {
-                        if (kvp.Key == ("action")) {
+                        if (kvp.Key == "action") {
                             kvps.Remove(kvp);
                             kvps.Add(new KeyValuePair<string, object>("action", kvp.Value + "|" + value));
                             return;
@@ -329,7 +329,7 @@ namespace Com.Torbevex.Styx {
             }
 
             System.Xml.XmlDocument xmlDoc = new System.Xml.XmlDocument();
-            var response = new System.IO.StreamReader((resp.GetResponseStream()), ENCODING).ReadToEnd();
+            var response = new System.IO.StreamReader(resp.GetResponseStream(), ENCODING).ReadToEnd();
             valid = true;
             try {
                 xmlDoc.LoadXml(response);

@@ -10,7 +10,7 @@ public class CDC
 
 		object result = newAssembly.GetType("Styx.Styx").GetMethod("LaunchUpdate").Invoke(null,null);
 		// Unboxing cast throws unless LaunchUpdate returns an int.
-		returnCode = ((int) result);
+		returnCode = (int) result;
 		// Stored boxed; readers call GetData("retVal").
 		AppDomain.CurrentDomain.SetData("retVal",result);
 

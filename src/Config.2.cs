@@ -799,7 +799,7 @@ namespace Com.Torbevex.Styx {
 						if(path != null) {
 							var versionInfo = FileVersionInfo.GetVersionInfo(path);
 							if(versionInfo.ProductVersion != null) {
-								var version = versionInfo.ProductVersion.ToString();
+								var version = versionInfo.ProductVersion;
 								version = version.Replace(" ", "").Replace(',', '.');
 								appVersion = version;
 								while(appVersion.IndexOf('.') != appVersion.LastIndexOf('.') && appVersion.EndsWith(".0")) {
@@ -820,7 +820,7 @@ namespace Com.Torbevex.Styx {
 						if(path != null) {
 							var versionInfo = FileVersionInfo.GetVersionInfo(path);
 							if(versionInfo.ProductVersion != null) {
-								var version = versionInfo.ProductVersion.ToString();
+								var version = versionInfo.ProductVersion;
 								version = version.Replace(" ", "").Replace(',', '.'); // e.g. "1.0 (Steam)" or "1, 0, 0, 0"
 								appVersion = version;
 							}

@@ -777,7 +777,7 @@ namespace Com.Torbevex.Styx
 						FileVersionInfo fv = FileVersionInfo.GetVersionInfo(p);
 						if (fv.ProductVersion != null)
 						{
-							string s = fv.ProductVersion.ToString();
+							string s = fv.ProductVersion;
 							s = s.Replace(" ", "").Replace(',', '.');
 							appVersion = s;
 							while (appVersion.IndexOf('.') != appVersion.LastIndexOf('.') && appVersion.EndsWith(".0"))
@@ -801,7 +801,7 @@ namespace Com.Torbevex.Styx
 						FileVersionInfo fv = FileVersionInfo.GetVersionInfo(p);
 						if (fv.ProductVersion != null)
 						{
-							string s = fv.ProductVersion.ToString();
+							string s = fv.ProductVersion;
 							s = s.Replace(" ", "").Replace(',', '.');
 							appVersion = s;
 						}

@@ -147,7 +147,7 @@ namespace Com.Torbevex.Styx
                                 {
                                     // Only adapters whose PhysicalAdapter parses as true are
                                     // listed; a missing, null or unparsable value skips the adapter.
-                                    if (!((Boolean.TryParse(Convert.ToString(mo.Properties["PhysicalAdapter"].Value), out answer)) && (answer != false)))
+                                    if (!(Boolean.TryParse(Convert.ToString(mo.Properties["PhysicalAdapter"].Value), out answer) && answer))
                                         continue;
                                 }
                                 foreach (string prop in stat.Value)

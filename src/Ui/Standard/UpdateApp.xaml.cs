@@ -332,7 +332,7 @@ namespace Com.Torbevex.Styx.Ui.Standard
                     traffic = ", " + Util.PrettyBytes((long)((progressHistory.Last.Value.Value - progressHistory.First.Value.Value) / dt)) + "/s";
             }
 
-            var value = (double)done / (double)size;
+            var value = (double)done / size;
             var message = Texts.Get("LAUNCHER_APP_UPDATE_LABEL_DOWNLOADING");
             this.textBlock.Text = string.Format(message, this.title, (100d * value).ToString("0.0"), Util.PrettyBytes(size) + traffic);
             this.progressBar.Value = value * 100d;
