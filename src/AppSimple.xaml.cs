@@ -615,10 +615,10 @@ namespace Com.Torbevex.Styx {
                 prepareSetup.Start();
 
                 Logging.Debug("Init");
-                var x = Styx.Init();
+                var initResult = Styx.Init();
                 Logging.Debug("InitDone");
-                if (x != null) {
-                    return (int)x.Value;
+                if (initResult != null) {
+                    return (int)initResult.Value;
                 }
 
                 Logging.Debug("GatherDlc");

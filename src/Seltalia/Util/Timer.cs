@@ -56,7 +56,7 @@ namespace Seltalia.Util
             QueryPerformanceCounter(out now);
             // Measured from first rather than from the previous call, so truncated fractions never
             // accumulate.
-            long curMs = (1000 * (now - first) / frequency);
+            long curMs = 1000 * (now - first) / frequency;
 			long elapsed = curMs - lastMs;
 			lastMs = curMs;
 			return elapsed;
@@ -68,9 +68,9 @@ namespace Seltalia.Util
             QueryPerformanceCounter(out now);
             // Stores microseconds in the same lastMs field that GetElapsed fills with
             // milliseconds, so an instance should use only one of the two methods.
-            long curMs = (1000000 * (now - first) / frequency);
-			long elapsed = curMs - lastMs;
-			lastMs = curMs;
+            long curMicroSeconds = 1000000 * (now - first) / frequency;
+			long elapsed = curMicroSeconds - lastMs;
+			lastMs = curMicroSeconds;
 			return elapsed;
 		}
 	}	
